@@ -42,7 +42,7 @@ namespace Calsafen
         private void OnDestroy()
         {
             Controller?.Shutdown();
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(PluginGuid);
             Instance = null;
         }
     }
