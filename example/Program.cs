@@ -1,5 +1,6 @@
 // The example host: does the loader's and the game's part, on the stand-ins in stubs/, and no more.
 // Its argument is the game folder (default: the working folder); what it prints is the plug-in's log.
+using System;
 using System.IO;
 using BepInEx;
 using UnityEngine;
@@ -25,7 +26,16 @@ namespace Calsafen.Example
         {
             var loader = Load(args.Length > 0 ? args[0] : ".");
             for (int frame = 0; frame < 100; frame++) { Engine.Frame(); }
-            Object.Destroy(loader);
+            Console.WriteLine("The screen after the last frame (" + Screen.width + "x" + Screen.height + "):");
+            var labels = Engine.Labels;
+            for (int i = 0; i < labels.Count; i++)
+            {
+                var rect = labels[i].Value;
+                // Each text is drawn twice, its shadow first and lower right: print it once.
+                if (i + 1 < labels.Count && labels[i + 1].Key == labels[i].Key && labels[i + 1].Value.y < rect.y) { continue; }
+                Console.WriteLine("  \"" + labels[i].Key + "\" at x=" + rect.x + " y=" + rect.y + " w=" + rect.width + " h=" + rect.height);
+            }
+            UnityEngine.Object.Destroy(loader);
         }
     }
 }

@@ -344,7 +344,7 @@ namespace Calsafen
         private static bool IsMainMenu()
         {
             var scene = SceneManager.GetActiveScene().name;
-            return string.Equals(scene, "start", StringComparison.OrdinalIgnoreCase) || string.Equals(scene, "main", StringComparison.OrdinalIgnoreCase);
+            return string.Equals(scene, "start", StringComparison.OrdinalIgnoreCase);
         }
 
         private static bool IsFejdScreenOpen(FieldInfo field)

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Calsafen.Example;
 using UnityEngine;
 using Xunit;
@@ -44,6 +45,25 @@ namespace Calsafen.Tests
             Engine.Frame();
         }
 
+        protected bool Shows(string text) { return Engine.Labels.Any(label => label.Key == text); }
+
+        /// <summary>The screen rect of the text drawn last in the latest repaint.</summary>
+        protected Rect Label(string text)
+        {
+            Assert.True(Shows(text), "Not on screen: " + text);
+            return Engine.Labels.Last(label => label.Key == text).Value;
+        }
+
+        protected static Event Mouse(EventType type, float x, float y) { return new Event { type = type, mousePosition = new Vector2(x, y) }; }
+
+        /// <summary>A left click at the middle of the text, then a frame for what it started.</summary>
+        protected void Click(string text)
+        {
+            var rect = Label(text);
+            Engine.Frame(Mouse(EventType.MouseDown, rect.x + rect.width / 2, rect.y + rect.height / 2));
+            Engine.Frame();
+        }
+
         protected void Unload()
         {
             UnityEngine.Object.Destroy(Loader);
@@ -55,6 +75,9 @@ namespace Calsafen.Tests
         {
             Unload();
             Directory.Delete(Game, true);
+            Screen.width = 1920;
+            Screen.height = 1080;
+            Input.HeldKeys.Clear();
         }
     }
 }

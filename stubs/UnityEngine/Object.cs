@@ -114,12 +114,30 @@ namespace UnityEngine
 
         public static float Clock { get; private set; }
 
-        public static void Frame()
+        /// <summary>Each label drawn in the latest repaint, with its text and screen rect.</summary>
+        public static readonly List<KeyValuePair<string, Rect>> Labels = new List<KeyValuePair<string, Rect>>();
+
+        /// <summary>
+        /// Advances the clock, calls Update on every live behaviour, then OnGUI on each for every input event the
+        /// host gives (mouse positions in screen pixels) and once more for a repaint.
+        /// </summary>
+        public static void Frame(params Event[] input)
         {
             Clock += FrameStep;
+            Send("Update");
+            foreach (var e in input) { Send("OnGUI", e); }
+            Labels.Clear();
+            Send("OnGUI", new Event { type = EventType.Repaint });
+        }
+
+        private static void Send(string message, Event e = null)
+        {
             foreach (var behaviour in Behaviours.ToArray())
             {
-                if (behaviour != null) { behaviour.SendMessage("Update"); }
+                if (behaviour == null) { continue; }
+                Event.current = e;
+                GUI.Reset();
+                behaviour.SendMessage(message);
             }
         }
     }
