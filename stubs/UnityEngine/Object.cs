@@ -38,8 +38,6 @@ namespace UnityEngine
     {
         private readonly List<Component> _components = new List<Component>();
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name) { this.name = name; activeSelf = true; }
 
         public bool activeSelf { get; private set; }
@@ -53,7 +51,6 @@ namespace UnityEngine
         {
             var component = (T)Activator.CreateInstance(typeof(T), true);
             component.gameObject = this;
-            component.name = name;
             _components.Add(component);
             var behaviour = component as MonoBehaviour;
             if (behaviour != null)
