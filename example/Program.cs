@@ -1,5 +1,6 @@
 // The example host: does the loader's and the game's part, on the stand-ins in stubs/, and no more.
-// Its argument is the game folder (default: the working folder); what it prints is the plug-in's log.
+// Its argument is the game folder (default: the working folder); what it prints is the plug-in's log, then the
+// labels on screen after the last frame.
 using System;
 using System.IO;
 using BepInEx;

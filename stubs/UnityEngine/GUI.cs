@@ -203,7 +203,7 @@ namespace UnityEngine
             return new Rect(min.x, min.y, max.x - min.x, max.y - min.y);
         }
 
-        /// <summary>An unused mouse event inside the rect and inside every open scroll view.</summary>
+        /// <summary>An unused left-button mouse event inside the rect and inside the innermost open scroll view.</summary>
         private static bool Hits(Rect rect, params EventType[] types)
         {
             var e = Event.current;
