@@ -406,9 +406,10 @@ namespace Calsafen
         {
             DrawPanel(panel, true);
             var inner = new Rect(panel.x + 14f, panel.y + 14f, panel.width - 28f, panel.height - 28f);
-            // Height estimate: 30 per track plus 26 per distinct group plus 8, but never less than
-            // the viewport. For example, 10 tracks in 3 groups gives 386.
-            float viewportContentHeight = Mathf.Max(inner.height, _tracks.Count * 30f + _tracks.Select(t => t.Group).Distinct(StringComparer.OrdinalIgnoreCase).Count() * 26f + 8f);
+            // Height estimate: 30 per track plus 26 per group heading plus 8, but never less than
+            // the viewport. A group that comes back after another gets a heading again. For
+            // example, 10 tracks under 3 headings gives 386.
+            float viewportContentHeight = Mathf.Max(inner.height, _tracks.Count * 30f + _tracks.Where((t, i) => i == 0 || !string.Equals(t.Group, _tracks[i - 1].Group, StringComparison.OrdinalIgnoreCase)).Count() * 26f + 8f);
             _scroll = GUI.BeginScrollView(inner, _scroll, new Rect(0f, 0f, inner.width - 20f, viewportContentHeight), false, true);
             float y = 0f;
             string group = null;
@@ -430,10 +431,11 @@ namespace Calsafen
 
         /// <summary>
         /// Wraps around: from index 0 or -1 it goes to the last track. Next from -1 or from the
-        /// last track goes to 0.
+        /// last track goes to 0, and it passes over tracks that PlayIndex refuses, coming back to
+        /// the current one last.
         /// </summary>
         private void Previous() { if (_tracks.Count > 0) { PlayIndex(_currentIndex <= 0 ? _tracks.Count - 1 : _currentIndex - 1); } }
-        private void Next() { if (_tracks.Count > 0) { PlayIndex((_currentIndex + 1) % _tracks.Count); } }
+        private void Next() { for (var step = 1; step <= _tracks.Count; step++) { if (PlayIndex((_currentIndex + step) % _tracks.Count)) { return; } } }
         /// <summary>
         /// With no clip, for example before any load or while one is pending, this loads the
         /// current track, or the first when none is selected. Pausing hands the music back to the
@@ -444,11 +446,11 @@ namespace Calsafen
         /// <summary>
         /// Playback is chosen from the file's header bytes, not its extension. Anything not
         /// detected as MP3 or Ogg stays in the list but is refused here, before the current clip is
-        /// touched.
+        /// touched. Returns whether a load was started.
         /// </summary>
-        private void PlayIndex(int index)
+        private bool PlayIndex(int index)
         {
-            if (index < 0 || index >= _tracks.Count || !File.Exists(_tracks[index].Path)) { return; }
+            if (index < 0 || index >= _tracks.Count || !File.Exists(_tracks[index].Path)) { return false; }
             var track = _tracks[index];
             var detectedFormat = DetectAudioFormat(track.Path);
             if (!TryGetUnityAudioType(detectedFormat, out AudioType unityAudioType))
@@ -456,7 +458,7 @@ namespace Calsafen
                 _log.LogWarning("[SyriRen] Load rejected; track='" + track.Title + "'; path='" + track.Path +
                     "'; extension='" + Path.GetExtension(track.Path) + "'; detected='" + DescribeAudioFormat(detectedFormat) +
                     "'; reason='The file is not MP3 or Ogg Vorbis. It remains listed but cannot be decoded by Valheim/Unity.'");
-                return;
+                return false;
             }
             if (!ExtensionMatchesDetectedFormat(Path.GetExtension(track.Path), detectedFormat))
             {
@@ -488,6 +490,7 @@ namespace Calsafen
             _loadRequest = UnityWebRequestMultimedia.GetAudioClip(uri, unityAudioType);
             _loadGeneration++;
             _loadRequest.SendWebRequest();
+            return true;
         }
 
         /// <summary>

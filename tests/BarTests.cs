@@ -66,6 +66,23 @@ namespace Calsafen.Tests
         }
 
         [Fact]
+        public void RepeatSkipsTracksThatAreNotMusicOrAreGone()
+        {
+            AddTracks("a", "c", "d");
+            AddFile(Path.Combine(Music, "b.mp3"), System.Text.Encoding.ASCII.GetBytes("RIFF0000 not an audio frame"));
+            Load();
+            File.Delete(Path.Combine(Music, "c.ogg"));
+            Click("LIB");
+            Click("a");
+            int rejected = Regex.Matches(Log, Regex.Escape("Load rejected; track='b'")).Count;
+            Click("R");
+            for (int frame = 0; frame < 20 && !Shows("d"); frame++) { Engine.Frame(); }
+            Assert.True(Shows("d"));
+            Assert.True(Player.isPlaying);
+            Assert.Equal(rejected + 1, Regex.Matches(Log, Regex.Escape("Load rejected; track='b'")).Count);
+        }
+
+        [Fact]
         public void SliderSetsTheVolumeAndMinimiseKeepsOnlyTheLabel()
         {
             AddTracks("a");
@@ -103,6 +120,21 @@ namespace Calsafen.Tests
             Click("LIB");
             Click("LIB");
             Assert.False(Shows("OTHER"));
+        }
+
+        [Fact]
+        public void LibraryScrollsToTheLastTrackWhenAGroupComesBack()
+        {
+            AddTracks("a", "c", "e");
+            AddTrack(Path.Combine(Music, "b", "x.ogg"), "tone.ogg");
+            AddTrack(Path.Combine(Music, "d", "y.ogg"), "tone.ogg");
+            Load();
+            Click("LIB");
+            var lib = Label("LIB");
+            Engine.Frame(new Event { type = EventType.ScrollWheel, delta = new Vector2(0f, 400f), mousePosition = new Vector2(lib.x, lib.yMax + 100f) });
+            int loads = Regex.Matches(Log, "Load succeeded; track='e'").Count;
+            Click("e");
+            Assert.Equal(loads + 1, Regex.Matches(Log, "Load succeeded; track='e'").Count);
         }
 
         [Fact]
