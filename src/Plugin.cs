@@ -4,6 +4,7 @@ using HarmonyLib;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 
 namespace Calsafen
@@ -36,7 +37,7 @@ namespace Calsafen
             // half-initialised state.
             _harmony = new Harmony(PluginGuid);
             _harmony.PatchAll();
-            Logger.LogInfo("[SyriRen] 420.101.10 ready");
+            Logger.LogInfo("[SyriRen] " + PluginVersion + " ready");
         }
 
         private void OnDestroy()
@@ -50,10 +51,10 @@ namespace Calsafen
     [HarmonyPatch]
     internal static class MusicManStartPatch
     {
-        private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        private static IEnumerable<MethodBase> TargetMethods()
         {
             // This covers every overload that MusicMan declares under this name.
-            return HarmonyLib.AccessTools.GetDeclaredMethods(typeof(MusicMan)).Where(method => method.Name == "StartMusic");
+            return AccessTools.GetDeclaredMethods(typeof(MusicMan)).Where(method => method.Name == "StartMusic");
         }
 
         private static bool Prefix()
