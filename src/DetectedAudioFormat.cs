@@ -1,11 +1,3 @@
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using System.Runtime.CompilerServices;
-using UnityEngine;
-using UnityEngine.Networking;
-using UnityEngine.SceneManagement;
-
 namespace Calsafen
 {
     enum DetectedAudioFormat
