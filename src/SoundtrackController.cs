@@ -367,9 +367,8 @@ namespace Calsafen
             }
 
             DrawShadowedLabel(new Rect(bar.x + 9f, rowY, 126f, 24f), label, _labelStyle, BarTextColor());
-            float controlsStart = bar.x + 145f;
             const float step = 28f;
-            float cursor = controlsStart;
+            float cursor = bar.x + 145f;
             if (DrawPlayerButton(new Rect(cursor, rowY, 26f, 24f), "|<", ControlSilver)) { Previous(); }
             cursor += step;
             if (DrawPlayerButton(new Rect(cursor, rowY, 26f, 24f), _source.isPlaying ? "II" : ">", ControlSilver)) { TogglePlay(); }
