@@ -747,10 +747,10 @@ namespace Calsafen
             style.normal.textColor = previous;
         }
 
-        private void DrawPanel(Rect rect, bool parchmentBody)
+        private void DrawPanel(Rect rect, bool libraryBody)
         {
             var previous = GUI.color;
-            GUI.color = parchmentBody
+            GUI.color = libraryBody
                 ? new Color(0.055f, 0.06f, 0.07f, 0.98f)
                 : new Color(0.035f, 0.04f, 0.05f, 0.98f);
             GUI.DrawTexture(rect, Texture2D.whiteTexture);
