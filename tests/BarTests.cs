@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -74,12 +73,12 @@ namespace Calsafen.Tests
             File.Delete(Path.Combine(Music, "c.ogg"));
             Click("LIB");
             Click("a");
-            int rejected = Regex.Matches(Log, Regex.Escape("Load rejected; track='b'")).Count;
+            int rejected = LogCount("Load rejected; track='b'");
             Click("R");
             for (int frame = 0; frame < 20 && !Shows("d"); frame++) { Engine.Frame(); }
             Assert.True(Shows("d"));
             Assert.True(Player.isPlaying);
-            Assert.Equal(rejected + 1, Regex.Matches(Log, Regex.Escape("Load rejected; track='b'")).Count);
+            Assert.Equal(rejected + 1, LogCount("Load rejected; track='b'"));
         }
 
         [Fact]
@@ -113,9 +112,9 @@ namespace Calsafen.Tests
             Engine.Frame(new Event { type = EventType.ScrollWheel, delta = new Vector2(0f, 400f), mousePosition = new Vector2(lib.x, lib.yMax + 100f) });
             Assert.True(Shows("BOSS"));
 
-            int loads = Regex.Matches(Log, Regex.Escape("Load succeeded; track='[Boss] Eikthyr'")).Count;
+            int loads = LogCount("Load succeeded; track='[Boss] Eikthyr'");
             Click("[Boss] Eikthyr");
-            Assert.Equal(loads + 1, Regex.Matches(Log, Regex.Escape("Load succeeded; track='[Boss] Eikthyr'")).Count);
+            Assert.Equal(loads + 1, LogCount("Load succeeded; track='[Boss] Eikthyr'"));
             Assert.False(Shows("BOSS"));
             Click("LIB");
             Click("LIB");
@@ -132,9 +131,9 @@ namespace Calsafen.Tests
             Click("LIB");
             var lib = Label("LIB");
             Engine.Frame(new Event { type = EventType.ScrollWheel, delta = new Vector2(0f, 400f), mousePosition = new Vector2(lib.x, lib.yMax + 100f) });
-            int loads = Regex.Matches(Log, "Load succeeded; track='e'").Count;
+            int loads = LogCount("Load succeeded; track='e'");
             Click("e");
-            Assert.Equal(loads + 1, Regex.Matches(Log, "Load succeeded; track='e'").Count);
+            Assert.Equal(loads + 1, LogCount("Load succeeded; track='e'"));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Calsafen.Example;
 using UnityEngine;
 using Xunit;
@@ -23,6 +24,7 @@ namespace Calsafen.Tests
         protected string Music { get { return Path.Combine(Game, "BepInEx", "config", "SyriRen"); } }
         protected string ConfigPath { get { return Path.Combine(Music, "com.evtavel.syriren.cfg"); } }
         protected string Log { get { return File.ReadAllText(Path.Combine(Game, "BepInEx", "LogOutput.log")); } }
+        protected int LogCount(string text) { return Regex.Matches(Log, Regex.Escape(text)).Count; }
         protected AudioSource Player { get { return Loader.GetComponent<AudioSource>(); } }
         protected AudioSource GameMusic { get { return MusicMan.instance.m_musicSource; } }
 
